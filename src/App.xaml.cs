@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ZalbeVia.Config
+{
+    public partial class App : Application
+    {
+    }
+}
