@@ -83,7 +83,7 @@ public partial class MainWindow : Window
             // ether4.
             var hotspot = details.Item3.Contains("ether2") && wan != "ether2" ? "ether2" : details.Item3.FirstOrDefault(p => p != wan);
             // Every port not picked as WAN or hotspot starts as Free.
-            foreach (var name in details.Item3) Ports.Add(new() { Name = name, Role = name == wan ? PortRole.Wan : name == hotspot ? PortRole.Hotspot : PortRole.Free });
+            foreach (var name in details.Item3) Ports.Add(new() { Name = name, Role = name == wan ? PortRole.WAN : name == hotspot ? PortRole.Hotspot : PortRole.Free });
             RouterLabel.Text = $"{details.Item1} · {host}";
             Footer.Text = $"RouterOS {details.Item2} · SSH / SFTP · {details.Item3.Length} Ethernet ports";
             RouterPassword.Clear();

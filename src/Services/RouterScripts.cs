@@ -85,7 +85,7 @@ public static string State(IReadOnlyList<PortOptions> wans)
 // static WAN counts as up when its interface is running.
 var commands=new List<string>();for(var index=0;index<wans.Count;index++)
 {var n=index+1;var wan=wans[index];var nameRef=Quote(wan.Name);commands.Add($":local mwBound{n} false");
-if(wan.Mode==WanMode.Dhcp){commands.Add($":local mwClient{n} [/ip dhcp-client find where interface={nameRef} and disabled=no]");commands.Add($":if ([:len $mwClient{n}] > 0) do={{ :local mwDhcp{n} [:pick $mwClient{n} 0]; :if ([/ip dhcp-client get $mwDhcp{n} status] = \"bound\") do={{ :set mwBound{n} true; }}; }}");}
+if(wan.Mode==WanMode.Auto){commands.Add($":local mwClient{n} [/ip dhcp-client find where interface={nameRef} and disabled=no]");commands.Add($":if ([:len $mwClient{n}] > 0) do={{ :local mwDhcp{n} [:pick $mwClient{n} 0]; :if ([/ip dhcp-client get $mwDhcp{n} status] = \"bound\") do={{ :set mwBound{n} true; }}; }}");}
 else commands.Add($":if ([/interface get [find where name={nameRef}] running]) do={{ :set mwBound{n} true; }}");
 foreach(var id in new[]{"incoming","split","route","output"})
 commands.Add($":foreach item in=[/ip firewall mangle find where comment=\"zalbevia:pcc:{id}:wan{n}\"] do={{ /ip firewall mangle set $item disabled=(!$mwBound{n}); }}");}
@@ -93,7 +93,7 @@ commands.Add($":foreach item in=[/ip firewall mangle find where comment=\"zalbev
 // current gateways.
 commands.Add(":foreach item in=[/ip route find where comment~\"zalbevia:pcc\"] do={ /ip route remove $item; }");
 for(var index=0;index<wans.Count;index++){var n=index+1;var wan=wans[index];var nameRef=Quote(wan.Name);commands.Add($":if ([:len [/routing table find where name=\"mw-wan{n}\"]] = 0) do={{ /routing table add fib name=\"mw-wan{n}\" comment=\"zalbevia:pcc\"; }}");
-commands.Add($":local mwGateway{n} \"\"");if(wan.Mode==WanMode.Dhcp){commands.Add($":local mwRouteClient{n} [/ip dhcp-client find where interface={nameRef} and disabled=no]");commands.Add($":if ([:len $mwRouteClient{n}] > 0) do={{ :local mwRouteDhcp{n} [:pick $mwRouteClient{n} 0]; :if ([/ip dhcp-client get $mwRouteDhcp{n} status] = \"bound\") do={{ :set mwGateway{n} [/ip dhcp-client get $mwRouteDhcp{n} gateway]; }}; }}");}
+commands.Add($":local mwGateway{n} \"\"");if(wan.Mode==WanMode.Auto){commands.Add($":local mwRouteClient{n} [/ip dhcp-client find where interface={nameRef} and disabled=no]");commands.Add($":if ([:len $mwRouteClient{n}] > 0) do={{ :local mwRouteDhcp{n} [:pick $mwRouteClient{n} 0]; :if ([/ip dhcp-client get $mwRouteDhcp{n} status] = \"bound\") do={{ :set mwGateway{n} [/ip dhcp-client get $mwRouteDhcp{n} gateway]; }}; }}");}
 else{commands.Add($":set mwGateway{n} {Quote(wan.Gateway)}");}
 commands.Add($":if ($mwGateway{n} != \"\") do={{ :set mwGateway{n} ($mwGateway{n} . \"%\" . {nameRef}); }}");
 // In the main table WAN n has distance n, so wan1 is preferred while its route exists.
