@@ -12,7 +12,7 @@ public sealed class SubscriptionClient:ISubscriptionClient,IDisposable
   // instead of being followed.
   handler??=new HttpClientHandler{AllowAutoRedirect=false};
   // A timeout after 35 s surfaces as TaskCanceledException, which Send reports as "No Internet".
-  http=new HttpClient(handler){BaseAddress=new Uri("https://subscriptions.example"),Timeout=TimeSpan.FromSeconds(35)};
+  http=new HttpClient(handler){BaseAddress=RemoteAccessSetupService.Endpoint,Timeout=TimeSpan.FromSeconds(35)};
  }
  private async Task<JsonElement> Post(string path,object body,string? token=null)
  {
