@@ -13,6 +13,14 @@ public class AccountJobTests
     private static SetupOptions Options(params string[] ports) => new("127.0.0.1", Email, "", 250, "10.5.50.1",
         ports.Select(p => new PortOptions { Name = p, Role = p == "ether1" ? PortRole.WAN : p == "ether2" ? PortRole.Hotspot : PortRole.Free }).ToArray());
 
+    private static (AccountServer Server, AccountServer.Account Account) PaidAccount()
+    {
+        var server = new AccountServer();
+        var account = server.Add(Email, Password, 1);
+        server.MarkPaid(Email);
+        return (server, account);
+    }
+
     private static async Task<string> Login(AccountServer server, RouterConnection connection)
     {
         using var client = new SubscriptionClient(server);
@@ -47,9 +55,7 @@ public class AccountJobTests
     {
         using var router = new RouterStandIn();
         using var connection = router.Connect();
-        var server = new AccountServer();
-        var account = server.Add(Email, Password, 1);
-        server.MarkPaid(Email);
+        var (server, account) = PaidAccount();
         var token = await Login(server, connection);
         var log = new List<string>();
         // Start_Click's join of the three services.
@@ -79,9 +85,7 @@ public class AccountJobTests
     {
         using var router = new RouterStandIn();
         using var connection = router.Connect();
-        var server = new AccountServer();
-        var account = server.Add(Email, Password, 1);
-        server.MarkPaid(Email);
+        var (server, account) = PaidAccount();
         using var subscription = new SubscriptionClient(server);
         var service = new AutoConfigurator(connection, subscription, "");
         var token = await Login(server, connection);
@@ -95,9 +99,7 @@ public class AccountJobTests
     {
         using var router = new RouterStandIn();
         using var connection = router.Connect();
-        var server = new AccountServer();
-        server.Add(Email, Password, 1);
-        server.MarkPaid(Email);
+        var (server, _) = PaidAccount();
         var token = await Login(server, connection);
         using var http = new HttpClient(server, false);
         var old = connection.Checked(KeyQuery);
