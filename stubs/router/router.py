@@ -18,6 +18,15 @@ state = {"password": password, "mode": sys.argv[4] if len(sys.argv) > 4 else "ad
          "software_id": secrets.token_hex(2).upper() + "-" + secrets.token_hex(2).upper()}
 CHECKED = re.compile(r'^\{ :local mwCommand \[:parse "(.*)"\]; \$mwCommand; :put "(MW_OK_[0-9a-f]+)"; \}$', re.S)
 PORTS = ["ether1", "ether2", "ether3", "ether4", "ether5"]
+# Answers that never change.
+FIXED = {
+    ":put [/system identity get name]": "MikroTik",
+    ":put [/system resource get version]": "7.16.2 (stable)",
+    ":put [/system resource get architecture-name]": "arm64",
+    ":put [/system resource get board-name]": "hAP ax3",
+    "/system resource print": "uptime: 1h2m3s\nversion: 7.16.2 (stable)\narchitecture-name: arm64\nboard-name: hAP ax3\nplatform: MikroTik",
+    "/system package print terse without-paging": " 0  name=routeros version=7.16.2\n 1  name=wifi-qcom version=7.16.2",
+}
 
 
 class Fail(Exception):
@@ -51,18 +60,8 @@ def remove_files(pattern):
 def answer(script):
     advanced = state["mode"] == "advanced"
     allowed = "yes" if advanced else "no"
-    if script == ":put [/system identity get name]":
-        return "MikroTik"
-    if script == ":put [/system resource get version]":
-        return "7.16.2 (stable)"
-    if script == ":put [/system resource get architecture-name]":
-        return "arm64"
-    if script == ":put [/system resource get board-name]":
-        return "hAP ax3"
-    if script == "/system resource print":
-        return "uptime: 1h2m3s\nversion: 7.16.2 (stable)\narchitecture-name: arm64\nboard-name: hAP ax3\nplatform: MikroTik"
-    if script == "/system package print terse without-paging":
-        return " 0  name=routeros version=7.16.2\n 1  name=wifi-qcom version=7.16.2"
+    if script in FIXED:
+        return FIXED[script]
     if script == ":put [/system license get software-id]":
         return state["software_id"]
     if script == ":put [/system clock get date]":
