@@ -159,7 +159,7 @@ public partial class MainWindow : Window
             RunStatus.Text = "Auto Config complete";
             ConsentBox.IsChecked = false;
         }
-        catch (AdvancedModeRequiredException) { SetBusy(false); if (await EnsureAdvancedMode()) RunStatus.Text = "Ready to apply"; }
+        catch (AdvancedModeRequiredException) { SetBusy(false); try { if (await EnsureAdvancedMode()) RunStatus.Text = "Ready to apply"; } catch (Exception ex) { RunStatus.Text = "Setup stopped. See log."; Log(SafeError(ex)); } }
         catch (Exception ex) { RunStatus.Text = "Setup stopped. See log."; Log(SafeError(ex)); }
         finally { SetBusy(false); }
     }

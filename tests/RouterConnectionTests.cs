@@ -97,3 +97,27 @@ public class RouterJobTests
         Assert.True(File.Exists(Path.Combine(router.Files, "hotspot/login.html")));
     }
 }
+
+// Swaps the host key store, so it runs alone.
+[CollectionDefinition(nameof(HostKeyTests), DisableParallelization = true), Collection(nameof(HostKeyTests))]
+public class HostKeyTests
+{
+    [Fact]
+    public void ConnectRefusesARouterWhoseHostKeyChanged()
+    {
+        using var router = new RouterStandIn();
+        var store = RouterConnection.KnownHostsFile;
+        try
+        {
+            RouterConnection.KnownHostsFile = Path.Combine(router.Folder, "known_hosts");
+            router.Connect().Dispose();
+            var recorded = File.ReadAllText(RouterConnection.KnownHostsFile);
+            Assert.StartsWith($"127.0.0.1:{router.Port} ", recorded);
+            router.Connect().Dispose();
+            // Another key now answers at the same address.
+            File.WriteAllText(RouterConnection.KnownHostsFile, $"127.0.0.1:{router.Port} {Convert.ToBase64String(new byte[51])}\n");
+            Assert.StartsWith("Router host key changed.", Assert.Throws<InvalidOperationException>(() => router.Connect()).Message);
+        }
+        finally { RouterConnection.KnownHostsFile = store; }
+    }
+}

@@ -17,6 +17,9 @@ public sealed class RouterStandIn : IDisposable
     public string Files => Path.Combine(Folder, "files");
     public string Commands => File.ReadAllText(Path.Combine(Folder, "commands.log"));
 
+    // The tests record host keys in a store of their own, not the user's.
+    static RouterStandIn() => RouterConnection.KnownHostsFile = Path.Combine(Directory.CreateTempSubdirectory("known-hosts-").FullName, "known_hosts");
+
     public RouterStandIn() : this("advanced") { }
 
     internal RouterStandIn(string mode)

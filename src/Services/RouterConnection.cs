@@ -11,6 +11,10 @@ public sealed class RouterConnection : IRemoteRouterConnection, IRouterConnectio
     private readonly SftpClient sftp;
     public string Username { get; }
     public string Password { get; private set; }
+    // Host keys are trusted on first use per host and port, and must match on every later connection.
+    public static string KnownHostsFile { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZalbeVia", "Config", "known_hosts");
+    private static readonly object knownHostsLock = new();
+    private bool hostKeyChanged;
 
     public void PasswordRemoved() => Password = "";
 
@@ -22,11 +26,29 @@ public sealed class RouterConnection : IRemoteRouterConnection, IRouterConnectio
         ssh.ConnectionInfo.Timeout = sftp.ConnectionInfo.Timeout = TimeSpan.FromSeconds(12);
         sftp.OperationTimeout = TimeSpan.FromSeconds(45);
         byte[]? hostKey = null;
-        ssh.HostKeyReceived += (_, e) => hostKey = e.HostKey.ToArray();
+        ssh.HostKeyReceived += (_, e) => { hostKey = e.HostKey.ToArray(); hostKeyChanged = !(e.CanTrust = TrustHostKey(host + ":" + port, hostKey)); };
         sftp.HostKeyReceived += (_, e) => e.CanTrust = hostKey is not null && hostKey.AsSpan().SequenceEqual(e.HostKey);
     }
 
-    public void Connect() { ssh.Connect(); sftp.Connect(); Checked(":put [/system identity get name]"); }
+    public void Connect()
+    {
+        try { ssh.Connect(); }
+        catch (SshConnectionException) when (hostKeyChanged) { throw new InvalidOperationException($"Router host key changed. If this router was reset, remove its line from {KnownHostsFile}."); }
+        sftp.Connect(); Checked(":put [/system identity get name]");
+    }
+
+    private static bool TrustHostKey(string endpoint, byte[] key)
+    {
+        var entry = endpoint + " " + Convert.ToBase64String(key);
+        lock (knownHostsLock)
+        {
+            var known = File.Exists(KnownHostsFile) ? File.ReadAllLines(KnownHostsFile) : [];
+            if (known.FirstOrDefault(line => line.StartsWith(endpoint + " ")) is { } recorded) return recorded == entry;
+            Directory.CreateDirectory(Path.GetDirectoryName(KnownHostsFile)!);
+            File.AppendAllLines(KnownHostsFile, [entry]);
+            return true;
+        }
+    }
 
     public string Run(string script, int timeout = 45)
     {

@@ -55,7 +55,7 @@ public sealed class RouterOsPackageDownloader
   if(response.Content.Headers.ContentType?.MediaType?.Contains("text")==true)throw new IOException("Invalid package download.");
   var total=response.Content.Headers.ContentLength;using var source=await response.Content.ReadAsStreamAsync(cancellationToken);
   using MemoryStream output=new();var data=new byte[1<<16];progress(0,total);int read;
-  while((read=await source.ReadAsync(data,cancellationToken))>0){await output.WriteAsync(data.AsMemory(0,read),cancellationToken);if(!total.HasValue||output.Length>=total.Value)progress(output.Length,total);}
+  while((read=await source.ReadAsync(data,cancellationToken))>0){await output.WriteAsync(data.AsMemory(0,read),cancellationToken);if(!total.HasValue||output.Length<=total.Value)progress(output.Length,total);}
   // Bodies under 1024 bytes, or bodies whose size differs from Content-Length, are treated as
   // failed downloads.
   if(output.Length<1024||(total.HasValue&&output.Length!=total.Value))throw new IOException("Invalid or incomplete package download.");

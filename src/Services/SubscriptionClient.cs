@@ -65,8 +65,9 @@ public sealed class SubscriptionClient:ISubscriptionClient,IDisposable
  {
   var user=await LoginData(email,password);var token=Text(user,"token");
   using var request=new HttpRequestMessage(HttpMethod.Get,"/api/router/list");request.Headers.Authorization=new("Bearer",token);
-  using var response=await Send(request);using var document=JsonDocument.Parse(await response.Content.ReadAsStringAsync());
-  var data=document.RootElement;if(!response.IsSuccessStatusCode)throw new InvalidOperationException(ErrorMessage(data,(int)response.StatusCode));
+  using var response=await Send(request);JsonDocument document;
+  try{document=JsonDocument.Parse(await response.Content.ReadAsStringAsync());}catch(JsonException){throw new InvalidOperationException("Subscription server returned an invalid response.");}
+  using var owned=document;var data=document.RootElement;if(data.ValueKind!=JsonValueKind.Object||!response.IsSuccessStatusCode)throw new InvalidOperationException(ErrorMessage(data,(int)response.StatusCode));
   if(!data.TryGetProperty("items",out var items)||items.ValueKind!=JsonValueKind.Array)throw new InvalidOperationException("Could not verify registered routers.");
   var routers=items.EnumerateArray().ToArray();
   // Only a new Software ID for a full subscriber is blocked; updates for the

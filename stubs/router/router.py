@@ -7,7 +7,7 @@ import asyncio, base64, datetime, os, re, secrets, shutil, sys
 import asyncssh
 from cryptography import x509
 from cryptography.hazmat.primitives import hashes, serialization
-from cryptography.hazmat.primitives.asymmetric import ec
+from cryptography.hazmat.primitives.asymmetric import ec, ed25519
 from cryptography.x509.oid import NameOID
 
 port, folder, password = int(sys.argv[1]), sys.argv[2], sys.argv[3]
@@ -16,6 +16,9 @@ os.makedirs(files, exist_ok=True)
 state = {"password": password, "mode": sys.argv[4] if len(sys.argv) > 4 else "advanced",
          "key": base64.b64encode(secrets.token_bytes(32)).decode(),
          "software_id": secrets.token_hex(2).upper() + "-" + secrets.token_hex(2).upper()}
+# A router keeps one SSH host key, so every start of this stand-in uses the same one.
+HOST_KEY = asyncssh.import_private_key(ed25519.Ed25519PrivateKey.from_private_bytes(bytes(range(32))).private_bytes(
+    serialization.Encoding.PEM, serialization.PrivateFormat.OpenSSH, serialization.NoEncryption()))
 CHECKED = re.compile(r'^\{ :local mwCommand \[:parse "(.*)"\]; \$mwCommand; :put "(MW_OK_[0-9a-f]+)"; \}$', re.S)
 PORTS = ["ether1", "ether2", "ether3", "ether4", "ether5"]
 # Answers that never change.
@@ -131,7 +134,7 @@ class Server(asyncssh.SSHServer):
 
 
 async def main():
-    await asyncssh.create_server(Server, "127.0.0.1", port, server_host_keys=[asyncssh.generate_private_key("ssh-ed25519")],
+    await asyncssh.create_server(Server, "127.0.0.1", port, server_host_keys=[HOST_KEY],
                                  process_factory=handle, sftp_factory=lambda chan: asyncssh.SFTPServer(chan, chroot=files.encode()))
     print("ready", flush=True)
     await asyncio.Future()
