@@ -173,7 +173,7 @@ public partial class MainWindow : Window
         {
             Log("Requesting advanced device mode. Complete physical confirmation on the router, then reconnect.");
             RunStatus.Text = "Waiting for physical confirmation on router...";
-            var output = await Task.Run(() => router.Run("/system device-mode update mode=advanced", 60));
+            var output = await Task.Run(() => router.Run(DeviceModeSetup.UpdateCommand, 60));
             Log(string.IsNullOrWhiteSpace(output) ? "Device-mode request sent. Reconnect after router confirmation." : output);
         }
         catch (Exception)
@@ -327,7 +327,7 @@ public partial class MainWindow : Window
             var host = connectedHost; var username = connection.Username; var password = connection.Password; var port = int.Parse(PortBox.Text);
             async Task Request()
             {
-                var output = await Task.Run(() => connection.Run("/system device-mode update mode=advanced", 60));
+                var output = await Task.Run(() => connection.Run(DeviceModeSetup.UpdateCommand, 60));
                 // Output containing any of these phrases is a refusal. Any other output, including
                 // none, counts as a request that was sent.
                 if (Regex.IsMatch(output, "failure|not enough permissions|bad command|syntax error|not allowed", RegexOptions.IgnoreCase))
@@ -346,7 +346,7 @@ public partial class MainWindow : Window
                     if (await Task.Run(() => next!.Checked(":put [/system license get software-id]")) != softwareId)
                         throw new InvalidOperationException("A different router is connected.");
                     if (DeviceModeSetup.IsRequired(await Task.Run(() => next!.Checked("/system device-mode print"))))
-                        throw new InvalidOperationException("MikroTik ၏ Reset ခလုတ်ကို ၁ချက်နှိပ်လိုက်ပါ၊ Reboot ဖြစ်သွားပြီးပြန်တက်လာပါက Retry နှိပ်ပါ");
+                        throw new InvalidOperationException(DeviceModeSetup.ConfirmationMessage);
                     var resourceInfo = await Task.Run(() => next!.Checked("/system resource print"));
                     // The new connection replaces the old one only after every check has passed.
                     // Clearing next keeps the finally block from disposing it. The stale
@@ -368,7 +368,7 @@ public partial class MainWindow : Window
 
     private Window CreateDeviceModeDialog(Func<Task> request, Func<Task<bool>> reconnect)
     {
-        var message = new TextBlock { Text = "MikroTik ၏ Reset ခလုတ်ကို ၁ချက်နှိပ်လိုက်ပါ၊ Reboot ဖြစ်သွားပြီးပြန်တက်လာပါက Retry နှိပ်ပါ", TextWrapping = TextWrapping.Wrap, FontSize = 15, FontFamily = new("Myanmar Text") };
+        var message = new TextBlock { Text = DeviceModeSetup.ConfirmationMessage, TextWrapping = TextWrapping.Wrap, FontSize = 15, FontFamily = new("Myanmar Text") };
         var status = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new(0, 12, 0, 12) };
         var retry = new Button { Content = "Retry", Width = 110, HorizontalAlignment = HorizontalAlignment.Right, Style = (Style)FindResource("PrimaryButton"), IsEnabled = false };
         var stack = new StackPanel { Margin = new(24) }; stack.Children.Add(message); stack.Children.Add(status); stack.Children.Add(retry);
