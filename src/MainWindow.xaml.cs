@@ -67,7 +67,7 @@ public partial class MainWindow : Window
             var details = await Task.Run(() =>
             {
                 pending.Connect();
-                return (pending.Checked(":put [/system identity get name]"), pending.Checked(":put [/system resource get version]"), pending.Ports());
+                return (Name: pending.Checked(":put [/system identity get name]"), Version: pending.Checked(":put [/system resource get version]"), Ports: pending.Ports());
             });
             // Ownership moves here. The old connection is disposed, and pending is cleared so the
             // finally block cannot dispose the live router. Before this line, any failure leaves
@@ -77,27 +77,27 @@ public partial class MainWindow : Window
             Ports.Clear();
             // The default WAN is ether1 when present, otherwise the first port. With no ports it
             // is null.
-            var wan = details.Item3.Contains("ether1") ? "ether1" : details.Item3.FirstOrDefault();
+            var wan = details.Ports.Contains("ether1") ? "ether1" : details.Ports.FirstOrDefault();
             // The default hotspot is ether2 unless it is already the WAN, otherwise the first
             // non-WAN port. For example, ports [ether3, ether4] give WAN ether3 and hotspot
             // ether4.
-            var hotspot = details.Item3.Contains("ether2") && wan != "ether2" ? "ether2" : details.Item3.FirstOrDefault(p => p != wan);
+            var hotspot = details.Ports.Contains("ether2") && wan != "ether2" ? "ether2" : details.Ports.FirstOrDefault(p => p != wan);
             // Every port not picked as WAN or hotspot starts as Free.
-            foreach (var name in details.Item3) Ports.Add(new() { Name = name, Role = name == wan ? PortRole.WAN : name == hotspot ? PortRole.Hotspot : PortRole.Free });
-            RouterLabel.Text = $"{details.Item1} · {host}";
-            Footer.Text = $"RouterOS {details.Item2} · SSH / SFTP · {details.Item3.Length} Ethernet ports";
+            foreach (var name in details.Ports) Ports.Add(new() { Name = name, Role = name == wan ? PortRole.WAN : name == hotspot ? PortRole.Hotspot : PortRole.Free });
+            RouterLabel.Text = $"{details.Name} · {host}";
+            Footer.Text = $"RouterOS {details.Version} · SSH / SFTP · {details.Ports.Length} Ethernet ports";
             RouterPassword.Clear();
             LoginView.Visibility = Visibility.Visible;
             Workspace.Visibility = Visibility.Collapsed;
             LogBox.Clear(); Log("Connected. Review port assignments before starting.");
             RunStatus.Text = "Ready to configure"; ConsentBox.IsChecked = false;
-            HomeStatus.Text = $"{details.Item1} · {host}";
-            var more = await Task.Run(() => (router!.Checked("/system resource print"), router!.Checked(":put [/system resource get architecture-name]"), router!.Checked("/system package print terse without-paging")));
-            architecture = more.Item2.Trim();
-            RouterInfo.Text = more.Item1;
+            HomeStatus.Text = $"{details.Name} · {host}";
+            var more = await Task.Run(() => (Resources: router!.Checked("/system resource print"), Architecture: router!.Checked(":put [/system resource get architecture-name]"), Packages: router!.Checked("/system package print terse without-paging")));
+            architecture = more.Architecture.Trim();
+            RouterInfo.Text = more.Resources;
             // The lookarounds keep "wifi-qcom" from matching inside "wifi-qcom-ac". If several
             // packages are present, the first one listed wins.
-            wifiPackage = new[] { "wifi-qcom-be", "wifi-qcom-ac", "wifi-mediatek", "wifi-qcom", "wireless" }.FirstOrDefault(p => Regex.IsMatch(more.Item3, $@"(?<![a-z0-9-]){Regex.Escape(p)}(?![a-z0-9-])"));
+            wifiPackage = new[] { "wifi-qcom-be", "wifi-qcom-ac", "wifi-mediatek", "wifi-qcom", "wireless" }.FirstOrDefault(p => Regex.IsMatch(more.Packages, $@"(?<![a-z0-9-]){Regex.Escape(p)}(?![a-z0-9-])"));
             WifiCheck.Content = wifiPackage ?? "WiFi (not detected)";
             WifiCheck.IsChecked = wifiPackage is not null;
             // A failed read is not fatal. The mode stays null and the button shows "not verified".
