@@ -310,7 +310,6 @@ public partial class MainWindow : Window
         LogBox.Clear();
         LoginView.Visibility = Visibility.Collapsed;
         Workspace.Visibility = Visibility.Visible;
-        await Task.CompletedTask;
     }
 
     private async Task<bool> EnsureAdvancedMode()
@@ -604,8 +603,7 @@ public partial class MainWindow : Window
                     : $"{packagePrefix}-{version}-{architecture}.npk";
                 var lastPercent = -1;
                 using var downloadTimeout = new CancellationTokenSource(TimeSpan.FromMinutes(5));
-                byte[] bytes;
-                bytes = await new RouterOsPackageDownloader(http).DownloadCached(new Uri($"https://download.mikrotik.com/routeros/{version}/{name}"), (received, total) =>
+                var bytes = await new RouterOsPackageDownloader(http).DownloadCached(new Uri($"https://download.mikrotik.com/routeros/{version}/{name}"), (received, total) =>
                     {
                         // For example, 512 of 2048 bytes gives 25. Repeated percentages are
                         // skipped. An unknown total gives -1 and shows kilobytes instead.

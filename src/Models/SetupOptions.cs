@@ -24,7 +24,7 @@ public sealed record SetupOptions(string Host, string Email, string Password, in
         foreach (var p in Ports.Where(p => p.Role == PortRole.WAN && p.Mode == WanMode.Manual)) 
         {
             HotspotNetwork.Parse(p.Address); HotspotNetwork.Parse(p.Gateway); 
-            var prefix=p.Prefix; if(prefix<1||prefix>32)throw new ArgumentException("Invalid prefix for "+p.Name+"."); 
+            if(p.Prefix<1||p.Prefix>32)throw new ArgumentException("Invalid prefix for "+p.Name+"."); 
             foreach(var dns in DnsAddresses(p.Dns))HotspotNetwork.Parse(dns);
         }
     }

@@ -24,15 +24,9 @@ public sealed class AutoConfigurator
         bool bound = false;
         try
         {
-            PortOptions[] wans;
-            PortRole[] roleOrder = Enum.GetValues<PortRole>();
-            int roleIndex;
             var network = options.Validate(verifiedToken == null);
-            for (roleIndex = 0; roleIndex < roleOrder.Length; roleIndex++)
-            {
-                var role = roleOrder[roleIndex];
+            foreach (var role in Enum.GetValues<PortRole>())
                 log($"Selected {role}: " + string.Join(", ", options.Ports.Where(p => p.Role == role).Select(p => p.Name)));
-            }
             var files = PortalFiles.Append("quota.rsc").ToDictionary(f => f, ReadAsset);
             log("Checking router and port assignments...");
             if (!Regex.IsMatch(router.Checked(":put [/system resource get version]"), @"^(?:[7-9]|[1-9][0-9]+)\.")) throw new InvalidOperationException("Auto Config requires RouterOS 7 or newer.");
@@ -51,7 +45,7 @@ public sealed class AutoConfigurator
             var token = verifiedToken ?? await subscription.Login(options.Email, options.Password);
             log($"Binding router {softwareId}...");
             await subscription.Bind(token, softwareId, name, model); bound = true;
-            wans = options.Ports.Where(p => p.Role == PortRole.WAN).ToArray();
+            var wans = options.Ports.Where(p => p.Role == PortRole.WAN).ToArray();
             var originalRouteScript = RouterScripts.State(wans);
             // Isolate default routes from DHCP client authority before changing non-WAN ports.
             Apply("Prepare WAN interface list", ":if ([:len [/interface list find where name=\"WAN\"]] = 0) do={ /interface list add name=\"WAN\" comment=\"zalbevia:auto\"; }", log);
@@ -92,9 +86,8 @@ public sealed class AutoConfigurator
             Apply("Management access to Hotspot devices", RouterScripts.ManagementAccess(options.Host, network.Network), log);
             Apply("Client isolation", RouterScripts.Template("Client isolation", network, directory, dns), log);
             var hotspotPorts = router.Checked(":foreach i in=[/interface bridge port find where bridge=\"mw-hotspot\"] do={ :put [/interface bridge port get $i interface]; }").Split('\n');
-            foreach (var wifi in new (string query, string text)[] { ("/interface wifi", "datapath.client-isolation=yes"), ("/interface wireless", "default-forwarding=no") })
+            foreach (var (query, change) in new[] { ("/interface wifi", "datapath.client-isolation=yes"), ("/interface wireless", "default-forwarding=no") })
             {
-                string query = wifi.query, change = wifi.text;
                 string[] names;
                 try { names = router.Checked($":foreach i in=[{query} find] do={{ :put [{query} get $i name]; }}").Split('\n'); }
                 catch (InvalidOperationException) { continue; }
@@ -116,10 +109,10 @@ public sealed class AutoConfigurator
             }
             Apply("Hotspot sharing protection", RouterScripts.Ensure("/ip firewall mangle", "comment=\"zalbevia:block-hotspot-sharing\"", "chain=postrouting out-interface=\"mw-hotspot\" action=change-ttl new-ttl=set:1 passthrough=yes comment=\"zalbevia:block-hotspot-sharing\" disabled=no"), log);
             router.Checked("/ip firewall filter remove [find where dynamic=no comment=\"zalbevia:block-vpn-bypass\"]");
-            for (int replace = 0; replace < 4; replace++) Apply("VPN protection", RouterScripts.Template("VPN " + replace, network, directory, dns), log);
+            for (int index = 0; index < 4; index++) Apply("VPN protection", RouterScripts.Template("VPN " + index, network, directory, dns), log);
             Apply("Voucher expiry script", RouterScripts.Ensure("/system script", "name=\"mw-update-config\"", "name=\"mw-update-config\" policy=read,write,policy,test,sensitive comment=\"zalbevia:config:v8\" source=" + RouterScripts.Quote(System.Text.Encoding.UTF8.GetString(files["quota.rsc"]))), log);
             Apply("Voucher expiry scheduler", RouterScripts.Ensure("/system scheduler", "name=\"mw-update-config\"", "name=\"mw-update-config\" start-time=startup interval=5m on-event=\"/system script run mw-update-config\" policy=read,write,policy,test,sensitive comment=\"zalbevia:config:v8\" disabled=no"), log);
-            foreach (var suffix in PortalFiles) { log("Upload and verify " + suffix + "..."); router.UploadVerified(directory, suffix, files[suffix]); }
+            foreach (var file in PortalFiles) { log("Upload and verify " + file + "..."); router.UploadVerified(directory, file, files[file]); }
             // Activate only after every dependency exists.
             Apply("Verify configuration", ":if ([:len [/ip hotspot find where name=\"mw-hotspot\" disabled=no]] != 1) do={ :error \"Hotspot verification failed\"; }; " +
                 ":if ([:len [/ip dhcp-server find where name=\"mw-hotspot-dhcp\" disabled=no]] != 1) do={ :error \"DHCP verification failed\"; }; " +
@@ -144,11 +137,9 @@ public sealed class AutoConfigurator
     {
         using var resource = typeof(AutoConfigurator).Assembly.GetManifestResourceStream("ZalbeVia.Config.Portal." + filename);
         if (resource == null) return File.ReadAllBytes(Path.Combine(assets, filename));
-        using MemoryStream ms = new MemoryStream();
-        {
-            resource.CopyTo(ms);
-            return ms.ToArray();
-        }
+        using var ms = new MemoryStream();
+        resource.CopyTo(ms);
+        return ms.ToArray();
     }
 
     private static readonly string[] PortalFiles = { "login.html", "alogin.html", "redirect.html", "status.html" };

@@ -150,20 +150,20 @@ public sealed class RemoteAccessSetupService(IRemoteRouterConnection router, Htt
 
     public static string BuildScript(JsonElement metadata)
     {
-        var vps = Text(metadata, "vpnAddress");
+        var vpnAddress = Text(metadata, "vpnAddress");
         var gateway = Text(metadata, "serverAddress");
         var serverKey = Text(metadata, "serverPublicKey");
-        ZalbeVia.Config.Models.HotspotNetwork.Parse(vps);
-        ZalbeVia.Config.Models.HotspotNetwork.Parse(gateway);
+        HotspotNetwork.Parse(vpnAddress);
+        HotspotNetwork.Parse(gateway);
         var endpoint = Regex.Match(Text(metadata, "endpoint"), @"^([a-zA-Z0-9.-]+):(\d{1,5})$");
-        if (vps == gateway || !KeyPattern.IsMatch(serverKey) || !endpoint.Success || !int.TryParse(endpoint.Groups[2].Value, out var port) || port is < 1 or > 65535)
+        if (vpnAddress == gateway || !KeyPattern.IsMatch(serverKey) || !endpoint.Success || !int.TryParse(endpoint.Groups[2].Value, out var port) || port is < 1 or > 65535)
             throw new InvalidOperationException("Remote server returned invalid tunnel metadata.");
         var lines = new List<string>
         {
             RouterScripts.Ensure("/interface wireguard peers", "comment=\"zalbevia:vps-peer\"",
                 $"interface=\"zalbevia-vps\" public-key={RouterScripts.Quote(serverKey)} endpoint-address={RouterScripts.Quote(endpoint.Groups[1].Value)} endpoint-port={port} allowed-address={RouterScripts.Quote(gateway+"/32")} persistent-keepalive=25s comment=\"zalbevia:vps-peer\" disabled=no"),
             RouterScripts.Ensure("/ip address", "comment=\"zalbevia:vps-address\"",
-                "interface=\"zalbevia-vps\" address=" + RouterScripts.Quote(vps+"/32") + " comment=\"zalbevia:vps-address\""),
+                "interface=\"zalbevia-vps\" address=" + RouterScripts.Quote(vpnAddress+"/32") + " comment=\"zalbevia:vps-address\""),
             RouterScripts.Ensure("/ip route", "comment=\"zalbevia:vps-route\"",
                 "dst-address=" + RouterScripts.Quote(gateway+"/32") + " gateway=\"zalbevia-vps\" comment=\"zalbevia:vps-route\" disabled=no"),
             RouterScripts.Ensure("/routing rule", "comment=\"zalbevia:vps-routing\"",
