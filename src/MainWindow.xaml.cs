@@ -403,7 +403,7 @@ public partial class MainWindow : Window
         return dialog;
     }
 
-    private static FrameworkElement PasswordEye(bool hidden)
+    private static FrameworkElement PasswordEye(bool shown)
     {
         var icon = new Grid { Width = 18, Height = 18 };
         icon.Children.Add(new System.Windows.Shapes.Path
@@ -413,7 +413,7 @@ public partial class MainWindow : Window
         });
         // The slash is drawn when the argument is true, that is, while the password is shown as
         // plain text.
-        if (hidden) icon.Children.Add(new System.Windows.Shapes.Path
+        if (shown) icon.Children.Add(new System.Windows.Shapes.Path
         {
             Data = Geometry.Parse("M2,2 L16,16"),
             Stroke = Brushes.DimGray, StrokeThickness = 1.5
@@ -444,17 +444,17 @@ public partial class MainWindow : Window
         passwordRow.Children.Add(passwordFields); passwordRow.Children.Add(eye);
         eye.Click += (_, _) =>
         {
-            // hidden is true when switching to plain text. The password moves between the two
+            // show is true when switching to plain text. The password moves between the two
             // boxes so only one of them holds it at a time.
-            var hidden = password.Visibility == Visibility.Visible;
-            if (hidden) { visiblePassword.Text = password.Password; password.Clear(); }
+            var show = password.Visibility == Visibility.Visible;
+            if (show) { visiblePassword.Text = password.Password; password.Clear(); }
             else { password.Password = visiblePassword.Text; visiblePassword.Clear(); }
-            password.Visibility = hidden ? Visibility.Collapsed : Visibility.Visible;
-            visiblePassword.Visibility = hidden ? Visibility.Visible : Visibility.Collapsed;
-            eye.Content = PasswordEye(hidden);
-            eye.ToolTip = hidden ? "Hide password" : "Show password";
+            password.Visibility = show ? Visibility.Collapsed : Visibility.Visible;
+            visiblePassword.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
+            eye.Content = PasswordEye(show);
+            eye.ToolTip = show ? "Hide password" : "Show password";
             AutomationProperties.SetName(eye, (string)eye.ToolTip!);
-            if (hidden) { visiblePassword.Focus(); visiblePassword.CaretIndex = visiblePassword.Text.Length; }
+            if (show) { visiblePassword.Focus(); visiblePassword.CaretIndex = visiblePassword.Text.Length; }
             else password.Focus();
         };
         var status = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new(0, 8, 0, 8) };

@@ -158,10 +158,10 @@ return string.Join("; ",commands);}
 public static string Time(string routerDate,DateTimeOffset utcNow)
 {
  // Myanmar uses UTC+06:30 year-round; do not apply daylight-saving rules.
- var ict=utcNow.ToOffset(TimeSpan.FromMinutes(390));
+ var myanmarTime=utcNow.ToOffset(TimeSpan.FromMinutes(390));
  // A router date containing '-' gets ISO yyyy-MM-dd. Otherwise it gets a lowercase month
  // abbreviation in mmm/dd/yyyy form.
- var date=routerDate.Contains('-')?ict.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture):ict.ToString("MMM/dd/yyyy",CultureInfo.InvariantCulture).ToLowerInvariant();
- return $"/system clock set time-zone-name=\"Asia/Yangon\" time-zone-autodetect=no date={Quote(date)} time={Quote(ict.ToString("HH:mm:ss",CultureInfo.InvariantCulture))}; /system ntp client set enabled=yes mode=unicast servers=\"pool.ntp.org,time.google.com,time.cloudflare.com\"";
+ var date=routerDate.Contains('-')?myanmarTime.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture):myanmarTime.ToString("MMM/dd/yyyy",CultureInfo.InvariantCulture).ToLowerInvariant();
+ return $"/system clock set time-zone-name=\"Asia/Yangon\" time-zone-autodetect=no date={Quote(date)} time={Quote(myanmarTime.ToString("HH:mm:ss",CultureInfo.InvariantCulture))}; /system ntp client set enabled=yes mode=unicast servers=\"pool.ntp.org,time.google.com,time.cloudflare.com\"";
 }
 }
